@@ -1,0 +1,10 @@
+namespace Calsara.Helpers
+{
+    using global::System.Text.Json.Serialization;
+
+    [JsonSerializable(typeof(BackupManifest))]
+    [JsonSerializable(typeof(RestoreRequest))]
+    internal partial class BackupJsonContext : JsonSerializerContext
+    {
+    }
+}
