@@ -41,6 +41,23 @@ public sealed class DiagnosticsViewModel : ViewModelBase
       finally { IsBusy = false; OnPropertyChanged(string.Empty); }
    }
 
+   /// <summary>
+   /// Hands the report to the callback (copy or save); nothing happens while busy or without a
+   /// report.
+   /// </summary>
+   public async Task ShareAsync(Func<string, Task<bool>> share)
+   {
+      if (!CanShare)
+         return;
+      IsBusy = true; _statusKey = null; OnPropertyChanged(string.Empty);
+      try { if (await share(Report)) _statusKey = "DiagnosticsShared"; }
+      catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException)
+      { _statusKey = "DiagnosticsShareFailed"; }
+      finally { IsBusy = false; OnPropertyChanged(string.Empty); }
+   }
+
+   public void Open() => WindowManager.OpenDiagnosticsWindow();
+
    private Task<string> BuildAsync()
    {
       // Null means unknown: the device query failed, which the report keeps apart from a device

@@ -28,7 +28,7 @@ namespace Calsara.Views
                 VerticalAlignment = VerticalAlignment.Center
             };
             // Caption sets no column, so it stays in the fixed 28-pixel column 0.
-            caption.Bind(TextBlock.TextProperty, new Binding("Index"));
+            caption.Bind(TextBlock.TextProperty, new Binding("Position"));
             caption.Classes.Add("caption");
             grid.Children.Add(caption);
 
@@ -40,7 +40,7 @@ namespace Calsara.Views
                 VerticalAlignment = VerticalAlignment.Center
             };
             Grid.SetColumn(title, 1);
-            title.Bind(TextBlock.TextProperty, new Binding("Title"));
+            title.Bind(TextBlock.TextProperty, new Binding("Name"));
             grid.Children.Add(title);
 
             var removeButton = new Button
@@ -56,10 +56,10 @@ namespace Calsara.Views
             Grid.SetColumn(removeButton, 2);
             removeButton.Classes.Add("icon");
             removeButton.Bind(Button.CommandProperty, new Binding("Remove"));
-            // The button shows only a glyph, so the bound RemoveText gives screen readers its
+            // The button shows only a glyph, so the bound RemoveLabel gives screen readers its
             // name, and the tooltip reuses the same text.
-            removeButton.Bind(AutomationProperties.NameProperty, new Binding("RemoveText"));
-            removeButton.Bind(ToolTip.TipProperty, new Binding("RemoveText"));
+            removeButton.Bind(AutomationProperties.NameProperty, new Binding("RemoveLabel"));
+            removeButton.Bind(ToolTip.TipProperty, new Binding("RemoveLabel"));
             grid.Children.Add(removeButton);
 
             return grid;

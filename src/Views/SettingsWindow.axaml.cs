@@ -5,11 +5,56 @@ using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
+using Avalonia.Interactivity;
+using Avalonia.Platform.Storage;
 using Calsara.Controls;
+using Calsara.Helpers;
+using Calsara.Localization;
 namespace Calsara.Views;
 using Calsara.ViewModels;
 public partial class SettingsWindow : Window
 {
+    public SettingsWindow()
+    {
+        InitializeComponent();
+        ThemeManager.RegisterWorkspace(this);
+        settings_Preview.ItemTemplate = new FuncDataTemplate<GridPreviewRow>((_, _) => BuildCellRow());
+        settings_Language.ItemTemplate = new FuncDataTemplate<SettingsOption>((_, _) => BuildLabel());
+        settings_Appearance.ItemTemplate = new FuncDataTemplate<SettingsOption>((_, _) => BuildLabel());
+    }
+
+    private SettingsViewModel? ViewModel => DataContext as SettingsViewModel;
+
+    private async void ExportBackup(object? sender, RoutedEventArgs args)
+    {
+        if (ViewModel is { } viewModel)
+            await viewModel.ExportBackupAsync(async () => (await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
+            {
+                Title = Localizer.Instance["BackupExport"],
+                SuggestedFileName = "CALSARA-backup.zip",
+                DefaultExtension = "zip",
+                ShowOverwritePrompt = true
+            }))?.TryGetLocalPath());
+    }
+
+    private async void RestoreBackup(object? sender, RoutedEventArgs args)
+    {
+        if (ViewModel is { } viewModel)
+            await viewModel.RestoreBackupAsync(
+                async () => (await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions { Title = Localizer.Instance["BackupRestore"] }))
+                    .FirstOrDefault()?.TryGetLocalPath(),
+                count => MessageDialog.ConfirmAsync(this, Localizer.Instance["BackupRestore"],
+                    Localizer.Instance.Format("BackupConfirm", count), Localizer.Instance["BackupRestoreAndQuit"]));
+    }
+
+    private void CloseWindow(object? sender, RoutedEventArgs args) => Close();
+
+    protected override void OnClosed(EventArgs args)
+    {
+        ViewModel?.Dispose();
+        base.OnClosed(args);
+    }
+
     private static ItemsControl BuildCellRow()
     {
         var row = new ItemsControl
@@ -26,9 +71,9 @@ public partial class SettingsWindow : Window
     {
         var border = new Border();
         border.Classes.Add("cell");
-        // The "on" class is added while IsOn is true and removed when false, so styles selecting
+        // The "on" class is added while Occupied is true and removed when false, so styles selecting
         // Border.cell.on apply only to lit cells.
-        border.BindClass("on", new Binding("IsOn"), null);
+        border.BindClass("on", new Binding("Occupied"), null);
         return border;
     }
 
