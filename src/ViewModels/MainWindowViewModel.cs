@@ -24,6 +24,7 @@ namespace Calsara.ViewModels
         public MainWindowViewModel()
         {
             keyboard.AvailabilityChanged += KeyboardAvailabilityChanged;
+            Localizer.Instance.PropertyChanged += LanguageChanged;
 
             // This window remains alive while the configuration window is open.
             // The ConfigManager rebuild must therefore update this grid directly.
@@ -335,6 +336,9 @@ namespace Calsara.ViewModels
         private void KeyboardAvailabilityChanged(object? sender, EventArgs e) =>
             OnPropertyChanged(nameof(HotkeysUnavailable));
 
+        private void LanguageChanged(object? sender, PropertyChangedEventArgs e) =>
+            OnPropertyChanged(string.Empty);
+
         public bool IsWideLayout => _isWideLayout;
 
         public double SidebarWidth => IsWideLayout ? 184 : 64;
@@ -558,6 +562,7 @@ namespace Calsara.ViewModels
         public override void Dispose()
         {
             keyboard.AvailabilityChanged -= KeyboardAvailabilityChanged;
+            Localizer.Instance.PropertyChanged -= LanguageChanged;
             DetachForwarding();
             ConfigManager.PropertyChanged -= ConfigManager_PropertyChanged;
             SoundEngine.CurrentlyPlaying.CollectionChanged -= CurrentlyPlaying_CollectionChanged;

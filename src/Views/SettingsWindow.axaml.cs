@@ -47,6 +47,16 @@ public partial class SettingsWindow : Window
                     Localizer.Instance.Format("BackupConfirm", count), Localizer.Instance["BackupRestoreAndQuit"]));
     }
 
+    private void CaptureShortcut(object? sender, RoutedEventArgs args)
+    {
+        if ((sender as Control)?.DataContext is ShortcutRow row) ViewModel?.Capture(row);
+    }
+
+    private void RemoveShortcut(object? sender, RoutedEventArgs args)
+    {
+        if ((sender as Control)?.DataContext is ShortcutRow row) ViewModel?.RemoveShortcut(row);
+    }
+
     private void CloseWindow(object? sender, RoutedEventArgs args) => Close();
 
     protected override void OnClosed(EventArgs args)
