@@ -21,6 +21,8 @@ public sealed class SoundBoardGridItemViewModel : ViewModelBase
         (this.row, this.column, this.clipId) = (row, column, clipId);
         SoundClipManager.PropertyChanged += Changed;
         Localizer.Instance.PropertyChanged += Changed;
+        // A playback failure is when a deleted file becomes known.
+        SoundEngine.PropertyChanged += Changed;
     }
 
     public SoundClip? Clip => SoundClipManager.GetClip(clipId, true);
@@ -56,6 +58,7 @@ public sealed class SoundBoardGridItemViewModel : ViewModelBase
     {
         SoundClipManager.PropertyChanged -= Changed;
         Localizer.Instance.PropertyChanged -= Changed;
+        SoundEngine.PropertyChanged -= Changed;
         base.Dispose();
     }
 }
