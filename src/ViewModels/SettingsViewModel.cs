@@ -3,7 +3,6 @@ using System.ComponentModel;
 using System.Diagnostics;
 using Avalonia.Threading;
 using Calsara.Helpers;
-using Calsara.Helpers.Accounts;
 using Calsara.Localization;
 using Calsara.Models;
 using Calsara.Native.Hotkeys;
