@@ -56,8 +56,6 @@ public sealed class DiagnosticsViewModel : ViewModelBase
       finally { IsBusy = false; OnPropertyChanged(string.Empty); }
    }
 
-   public void Open() => WindowManager.OpenDiagnosticsWindow();
-
    private Task<string> BuildAsync()
    {
       // Null means unknown: the device query failed, which the report keeps apart from a device
