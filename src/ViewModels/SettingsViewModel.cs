@@ -84,21 +84,13 @@ public sealed class SettingsViewModel : ViewModelBase
         set => Save(config => config.HideTutorial = !value);
     }
 
-    private void Save(Action<Config> edit)
+    /// <summary>Saves the edit; a failure is shown as SaveFailed.</summary>
+    private bool Save(Action<Config> edit)
     {
-        messageKey = null;
-        try
-        {
-            var config = ConfigManager.Config.CopyForEditing();
-            edit(config);
-            ConfigManager.SaveAndOverwriteConfig(config);
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-        {
-            Trace.TraceError("Settings save failed: {0}", ex.GetType().Name);
-            messageKey = "SaveFailed";
+        messageKey = TryEditConfig(edit) ? null : "SaveFailed";
+        if (messageKey is not null)
             OnPropertyChanged(string.Empty);
-        }
+        return messageKey is null;
     }
 
     // Shortcuts
@@ -177,22 +169,26 @@ public sealed class SettingsViewModel : ViewModelBase
 
     private void Assign(ShortcutRow row, string key)
     {
+        bool saved = row.IsStop ? Save(config => config.GlobalKillAudioHotkey = key) : SaveClipHotkey(row.Id, key);
+        if (saved)
+            row.Update(row.Name, key);
+        row.SetMessage(Localizer.Instance[saved ? "SetSaved" : "SaveFailed"], !saved);
+    }
+
+    private bool SaveClipHotkey(string clipId, string key)
+    {
+        if (SoundClipManager.GetClip(clipId, true) is not { } clip)
+            return false;
         try
         {
-            if (row.IsStop)
-                Save(config => config.GlobalKillAudioHotkey = key);
-            else if (SoundClipManager.GetClip(row.Id, true) is { } clip)
-            {
-                clip.Hotkey = key;
-                SoundClipManager.SaveClip(clip);
-            }
-            row.Update(row.Name, key);
-            row.SetMessage(Localizer.Instance["SetSaved"], false);
+            clip.Hotkey = key;
+            SoundClipManager.SaveClip(clip);
+            return true;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             Trace.TraceError("Shortcut save failed: {0}", ex.GetType().Name);
-            row.SetMessage(Localizer.Instance["SaveFailed"], true);
+            return false;
         }
     }
 

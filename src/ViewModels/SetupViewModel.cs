@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using Calsara.Helpers;
 using Calsara.Helpers.Accounts;
 using Calsara.Localization;
@@ -118,20 +117,11 @@ public sealed class SetupViewModel : ViewModelBase
 
     private bool Save(Action<Models.Config> edit)
     {
-        try
-        {
-            var config = ConfigManager.Config.CopyForEditing();
-            edit(config);
-            ConfigManager.SaveAndOverwriteConfig(config);
+        if (TryEditConfig(edit))
             return true;
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-        {
-            Trace.TraceError("Setup save failed: {0}", ex.GetType().Name);
-            messageKey = "SaveFailed";
-            OnPropertyChanged(nameof(Message));
-            return false;
-        }
+        messageKey = "SaveFailed";
+        OnPropertyChanged(nameof(Message));
+        return false;
     }
 
     private void Complete()

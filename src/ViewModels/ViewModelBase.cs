@@ -1,6 +1,8 @@
 using System.ComponentModel;
+using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using Calsara.Helpers;
+using Calsara.Models;
 using Calsara.Native.Hotkeys;
 
 namespace Calsara.ViewModels;
@@ -18,6 +20,23 @@ public abstract class ViewModelBase : INotifyPropertyChanged, IDisposable
 
     protected void OnPropertyChanged([CallerMemberName] string? propertyName = null) =>
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+
+    /// <summary>Edits a copy of the config and saves it whole; false when the save failed.</summary>
+    protected static bool TryEditConfig(Action<Config> edit)
+    {
+        try
+        {
+            var config = ConfigManager.Config.CopyForEditing();
+            edit(config);
+            ConfigManager.SaveAndOverwriteConfig(config);
+            return true;
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            Trace.TraceError("Settings save failed: {0}", ex.GetType().Name);
+            return false;
+        }
+    }
 
     public virtual void Dispose() { }
 }
