@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using Calsara.Native.Hotkeys;
 using Calsara.Localization;
 
@@ -7,7 +8,7 @@ namespace Calsara.Helpers;
 /// Guided permission flow for global shortcuts: request Accessibility, retry the
 /// hotkey listener, and offer a restart when the listener still does not come on.
 /// </summary>
-public sealed class ShortcutPermission
+public sealed class ShortcutPermission : INotifyPropertyChanged
 {
     /// <summary>
     /// How long to show "Starting…" after a retry before offering Restart.
@@ -99,6 +100,12 @@ public sealed class ShortcutPermission
     /// </summary>
     public void Grant()
     {
+        GrantStep();
+        Notify();
+    }
+
+    private void GrantStep()
+    {
         if (accessibilityPermission() != PermissionStatus.Granted)
         {
             GrantAccessibility();
@@ -121,6 +128,12 @@ public sealed class ShortcutPermission
     /// open; pick up whatever appeared.
     /// </summary>
     public void Poll()
+    {
+        PollStep();
+        Notify();
+    }
+
+    private void PollStep()
     {
         if (IsAvailable)
         {
@@ -145,6 +158,14 @@ public sealed class ShortcutPermission
             Retry();
         }
     }
+
+    /// <summary>
+    /// Step also follows the listener, the permission and the clock, so every Poll and Grant tells
+    /// the bindings to read the step, its texts and flags again.
+    /// </summary>
+    private void Notify() => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(string.Empty));
+
+    public event PropertyChangedEventHandler? PropertyChanged;
 
     private void GrantAccessibility()
     {

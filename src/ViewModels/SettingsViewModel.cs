@@ -102,14 +102,12 @@ public sealed class SettingsViewModel : ViewModelBase
     public void GrantPermission()
     {
         Permission.Grant();
-        OnPropertyChanged(nameof(Permission));
         OnPropertyChanged(nameof(ShowPermissionButton));
     }
 
     private void PollPermission()
     {
         Permission.Poll();
-        OnPropertyChanged(nameof(Permission));
         OnPropertyChanged(nameof(ShowPermissionButton));
     }
 

@@ -103,11 +103,7 @@ public sealed class SetupViewModel : ViewModelBase
         Advance();
     }
 
-    public void GrantPermission()
-    {
-        Permission.Grant();
-        OnPropertyChanged(nameof(Permission));
-    }
+    public void GrantPermission() => Permission.Grant();
 
     /// <summary>The other person heard the clip: the pending test is done.</summary>
     public void ConfirmTest()

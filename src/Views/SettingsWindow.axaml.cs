@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
@@ -21,9 +22,27 @@ public partial class SettingsWindow : Window
         settings_Preview.ItemTemplate = new FuncDataTemplate<GridPreviewRow>((_, _) => BuildCellRow());
         settings_Language.ItemTemplate = new FuncDataTemplate<SettingsOption>((_, _) => BuildLabel());
         settings_Appearance.ItemTemplate = new FuncDataTemplate<SettingsOption>((_, _) => BuildLabel());
+        AddHandler(KeyDownEvent, KeepKeyForCapture, RoutingStrategies.Tunnel);
+        AddHandler(KeyUpEvent, KeepKeyForCapture, RoutingStrategies.Tunnel);
     }
 
     private SettingsViewModel? ViewModel => DataContext as SettingsViewModel;
+
+    /// <summary>The key a capture took, until its release.</summary>
+    private Key? capturedKey;
+
+    /// <summary>
+    /// A key pressed while its row captures goes to the capture alone: the focused key field takes
+    /// neither the press nor the release (Space clicks on key-up) and starts no new capture.
+    /// </summary>
+    private void KeepKeyForCapture(object? sender, KeyEventArgs args)
+    {
+        if (args.RoutedEvent == KeyDownEvent && (args.Source as Control)?.DataContext is ShortcutRow { IsCapturing: true })
+            capturedKey = args.Key;
+        args.Handled |= args.Key == capturedKey;
+        if (args.RoutedEvent == KeyUpEvent && args.Key == capturedKey)
+            capturedKey = null;
+    }
 
     private async void ExportBackup(object? sender, RoutedEventArgs args)
     {

@@ -1,8 +1,14 @@
+using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Calsara.Helpers;
 using Calsara.Localization;
 using Calsara.Native.Hotkeys;
 using Calsara.ViewModels;
+using Calsara.Views;
 using SharpHook.Data;
 using static Calsara.Tests.TestSupport;
 
@@ -89,5 +95,89 @@ public class ShortcutTests
         hotkeys.Dispatch("UNBIND_HOTKEY");
         Assert.Equal("", Get<ConfigManager>().Config.GlobalKillAudioHotkey);
         settings.Dispose();
+    }
+
+    [AvaloniaFact]
+    public void SpaceCapturedInTheSettingsWindowStaysCaptured()
+    {
+        FreshStorage();
+        var settings = new SettingsViewModel { Section = (int)SettingsSection.Shortcuts };
+        var window = new SettingsWindow { DataContext = settings };
+        window.Show();
+        var row = settings.ShortcutRows[0];
+        window.GetVisualDescendants().OfType<Button>().First(button => button.DataContext == row).Focus();
+        void PressSpace()
+        {
+            window.KeyPress(Key.Space, RawInputModifiers.None, PhysicalKey.Space, " ");
+            Dispatcher.UIThread.RunJobs();
+            window.KeyRelease(Key.Space, RawInputModifiers.None, PhysicalKey.Space, " ");
+            Dispatcher.UIThread.RunJobs();
+        }
+
+        PressSpace();
+        Assert.True(row.IsCapturing);
+        PressSpace();
+        Assert.Equal(("SPACE", false, Localizer.Instance["SetSaved"]), (row.Key, row.IsCapturing, row.Message));
+        window.Close();
+    }
+
+    /// <summary>A keyboard hook that does not start.</summary>
+    private sealed class StoppedHook : IKeyboardHook
+    {
+        public bool IsAvailable => false;
+        public event EventHandler? AvailabilityChanged { add { } remove { } }
+        public event EventHandler<string>? ComboPressed { add { } remove { } }
+        public bool Start() => false;
+    }
+
+    private static ShortcutPermission StoppedPermission(Func<PermissionStatus> accessibility, Func<DateTime> now, Action restart)
+    {
+        var hotkeys = new HotkeysManager(new StoppedHook(), Get<ConfigManager>(), Get<SoundClipManager>(), Get<ISoundEngine>(), null);
+        return new ShortcutPermission(accessibility, () => { }, () => hotkeys, restart, now);
+    }
+
+    [AvaloniaFact]
+    public async Task SettingsShowsThePermissionStepAsThePollChangesIt()
+    {
+        FreshStorage();
+        var now = DateTime.UtcNow;
+        var settings = new SettingsViewModel(StoppedPermission(() => PermissionStatus.Granted, () => now, () => { }));
+        var window = new SettingsWindow { DataContext = settings };
+        window.Show();
+        settings.Section = (int)SettingsSection.Shortcuts;
+        var step = window.FindControl<TextBlock>("settings_PermissionStep")!;
+        var grant = window.FindControl<Button>("settings_Grant")!;
+        Assert.Equal((Localizer.Instance["SetShortcutsStarting"], false), (step.Text, grant.IsVisible));
+
+        now += ShortcutPermission.RestartDelay;
+        await Until(() => step.Text == Localizer.Instance["SetShortcutsRestart"]);
+        Assert.Equal((Localizer.Instance["SetRestartApp"], true), (grant.Content, grant.IsVisible));
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void SetupOffersEachPermissionStepsButtonRestartIncluded()
+    {
+        FreshStorage();
+        var (accessibility, now, restarts) = (PermissionStatus.Denied, DateTime.UtcNow, 0);
+        var setup = new SetupViewModel(StoppedPermission(() => accessibility, () => now, () => restarts++));
+        var window = new SetupWindow { DataContext = setup };
+        window.Show();
+        setup.Later();
+        setup.Later();
+        var step = window.FindControl<TextBlock>("setup_PermissionStep")!;
+        var grant = window.FindControl<Button>("setup_Grant")!;
+        Assert.Equal((Localizer.Instance["SetOpenAccessibility"], true), (grant.Content, grant.IsVisible));
+
+        accessibility = PermissionStatus.Granted;
+        setup.GrantPermission();
+        Assert.Equal((Localizer.Instance["SetShortcutsStarting"], false), (step.Text, grant.IsVisible));
+        now += ShortcutPermission.RestartDelay;
+        setup.Back();
+        setup.Later();
+        Assert.Equal((Localizer.Instance["SetShortcutsRestart"], Localizer.Instance["SetRestartApp"], true), (step.Text, grant.Content, grant.IsVisible));
+        setup.GrantPermission();
+        Assert.Equal(1, restarts);
+        window.Close();
     }
 }
