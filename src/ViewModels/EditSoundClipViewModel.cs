@@ -16,6 +16,7 @@ public sealed class EditSoundClipViewModel : ViewModelBase
     public EditSoundClipViewModel(string? clipId, (int Row, int Column)? tile)
     {
         (this.clipId, this.tile) = (clipId, tile);
+        FollowLanguage();
         if (clipId is null)
             return;
         if (SoundClipManager.GetClip(clipId, false) is { } clip)

@@ -19,7 +19,11 @@ namespace Calsara.ViewModels
         /// Holds a reference to the entry; labels are read live so a language change shows on the
         /// next notification.
         /// </summary>
-        public ProfileProviderOption(ProfileCatalogEntry entry) => this.entry = entry;
+        public ProfileProviderOption(ProfileCatalogEntry entry)
+        {
+            this.entry = entry;
+            FollowLanguage();
+        }
         public string Id => entry.Id;
         public string Label => entry.DisplayName(Localizer.Instance.Language);
     }
@@ -47,6 +51,7 @@ namespace Calsara.ViewModels
             // Built once; Search filters this array, and SelectedProvider only accepts its
             // members.
             providers = [.. catalog.Providers.Select(entry => new ProfileProviderOption(entry))];
+            FollowLanguage();
         }
 
         public bool OffersNone => offersNone;

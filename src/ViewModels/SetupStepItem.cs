@@ -11,6 +11,7 @@ public sealed class SetupStepItem : ViewModelBase
         Nav = nav;
         Number = number;
         this.labelKey = labelKey;
+        FollowLanguage();
     }
 
     public int Nav { get; }

@@ -22,6 +22,7 @@ public sealed class SetupViewModel : ViewModelBase
         previewDevice = Devices.FirstOrDefault(device => device == ConfigManager.Config.PreviewOutputDeviceName);
         current = Steps[0];
         UpdateEnabled();
+        FollowLanguage();
     }
 
     public SetupStepItem[] Steps { get; } =

@@ -2,6 +2,7 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using Calsara.Helpers;
+using Calsara.Localization;
 using Calsara.Models;
 using Calsara.Native.Hotkeys;
 
@@ -38,5 +39,13 @@ public abstract class ViewModelBase : INotifyPropertyChanged, IDisposable
         }
     }
 
-    public virtual void Dispose() { }
+    /// <summary>
+    /// Until Dispose, a language change tells the bindings that every property may have changed,
+    /// since the texts are read fresh from the Localizer.
+    /// </summary>
+    protected void FollowLanguage() => Localizer.Instance.PropertyChanged += RefreshForLanguage;
+
+    private void RefreshForLanguage(object? sender, PropertyChangedEventArgs e) => OnPropertyChanged(string.Empty);
+
+    public virtual void Dispose() => Localizer.Instance.PropertyChanged -= RefreshForLanguage;
 }

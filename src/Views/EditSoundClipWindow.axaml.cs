@@ -44,4 +44,10 @@ public partial class EditSoundClipWindow : Window
     }
 
     private void Cancel(object? sender, RoutedEventArgs args) => Close();
+
+    protected override void OnClosed(EventArgs args)
+    {
+        ViewModel?.Dispose();
+        base.OnClosed(args);
+    }
 }

@@ -1,7 +1,11 @@
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Calsara.Helpers;
 using Calsara.Localization;
 using Calsara.ViewModels;
+using Calsara.Views;
 using static Calsara.Tests.TestSupport;
 
 namespace Calsara.Tests;
@@ -53,6 +57,33 @@ public class SettingsTests
         {
             Localizer.Instance.ChangeLanguage("en");
             settings.Dispose();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task AnOpenEditorAndSetupFollowTheLanguage()
+    {
+        FreshStorage();
+        var editor = new EditSoundClipViewModel(null, (0, 0));
+        Window[] windows = [new EditSoundClipWindow { DataContext = editor }, new SetupWindow { DataContext = new SetupViewModel() }];
+        foreach (var window in windows) window.Show();
+        await editor.SaveAsync();
+        IEnumerable<string?> Shown() => windows.SelectMany(window => window.GetVisualDescendants().OfType<TextBlock>())
+            .Select(text => text.Text).Append(windows[0].Title);
+        try
+        {
+            foreach (string language in new[] { "de", "en" })
+            {
+                Localizer.Instance.ChangeLanguage(language);
+                Dispatcher.UIThread.RunJobs();
+                Assert.All(["NewClipTitle", "ClipNotReady", "SetupNavProfile", "SetupNavTest", "ProfileOtherProgram", "ProfileNoSelection"],
+                    key => Assert.Contains(Localizer.Instance[key], Shown()));
+            }
+        }
+        finally
+        {
+            Localizer.Instance.ChangeLanguage("en");
+            foreach (var window in windows) window.Close();
         }
     }
 }
