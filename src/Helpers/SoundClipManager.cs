@@ -78,12 +78,14 @@ public sealed class SoundClipManager : INotifyPropertyChanged
 
     /// <summary>
     /// Audio files in storage/sounds that no clip, live or trashed, and no pending import refers to.
+    /// A clip with no audio path refers to no file.
     /// </summary>
     public IReadOnlyList<string> FindUnreferencedAudio()
     {
         if (!Directory.Exists(Assets.SoundsDirectory))
             return [];
-        var referenced = clips.Values.Select(clip => Path.GetFullPath(clip.AudioFilePath)).ToHashSet(StringComparer.Ordinal);
+        var referenced = clips.Values.Where(clip => clip.AudioFilePath.Length > 0)
+            .Select(clip => Path.GetFullPath(clip.AudioFilePath)).ToHashSet(StringComparer.Ordinal);
         return [.. Directory.EnumerateFiles(Assets.SoundsDirectory)
             .Select(Path.GetFullPath)
             .Where(path => !referenced.Contains(path) && !Assets.IsReserved(path))

@@ -1,8 +1,12 @@
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Calsara.Helpers;
 using Calsara.Localization;
 using Calsara.Models;
 using Calsara.ViewModels;
+using Calsara.Views;
 using static Calsara.Tests.TestSupport;
 
 namespace Calsara.Tests;
@@ -78,7 +82,10 @@ public class LibraryTests
     [AvaloniaFact]
     public async Task UnreferencedAudioIsRecoveredOrCleanedUpAfterConfirmation()
     {
-        string storage = FreshStorage();
+        // A clip with no audio path refers to no file.
+        string storage = NewFolder();
+        File.WriteAllText(Path.Combine(storage, "soundclips.json"), """{"old":{"Id":"old","Name":"No file","IsInTrash":true}}""");
+        App.RegisterServices(storage);
         string sounds = Directory.CreateDirectory(Path.Combine(storage, "sounds")).FullName;
         Wav(sounds, 0.1, "kept.wav", 1);
         string removed = Wav(sounds, 0.1, "removed.wav", 2);
@@ -101,5 +108,32 @@ public class LibraryTests
         Assert.False(File.Exists(removed));
         Assert.True(File.Exists(recovered.AudioFilePath));
         Assert.Equal(Localizer.Instance["LibraryCleanupComplete"], library.Message);
+    }
+
+    [AvaloniaFact]
+    public async Task TheWindowExplainsTheSelectionShowsItsPathAndStopsClips()
+    {
+        string storage = FreshStorage();
+        var clip = AddClip("Jingle", Wav(storage, 5));
+        var library = await Open();
+        var window = new ClipLibraryWindow { DataContext = library };
+        window.Show();
+        IEnumerable<string?> Shown() => window.GetVisualDescendants().OfType<TextBlock>()
+            .Where(text => text.IsEffectivelyVisible).Select(text => text.Text);
+        Assert.Contains(Localizer.Instance["LibraryNeedsSelection"], Shown());
+
+        Select(library, "Jingle");
+        window.FindControl<Expander>("library_Details")!.IsExpanded = true;
+        Dispatcher.UIThread.RunJobs();
+        Assert.Contains(Localizer.Instance["LibraryTrashConsequence"], Shown());
+        Assert.Contains(clip.AudioFilePath, Shown());
+        Assert.DoesNotContain(Localizer.Instance["LibraryNeedsSelection"], Shown());
+
+        var engine = Get<ISoundEngine>();
+        engine.Play(clip);
+        await Until(() => engine.HasActivity);
+        window.FindControl<Button>("library_Stop")!.Command!.Execute(null);
+        Assert.False(engine.HasActivity);
+        window.Close();
     }
 }
