@@ -97,19 +97,10 @@ public sealed class SettingsViewModel : ViewModelBase
 
     public ShortcutPermission Permission { get; }
     public ObservableCollection<ShortcutRow> ShortcutRows { get; } = [];
-    public bool ShowPermissionButton => Permission.ButtonText.Length > 0;
 
-    public void GrantPermission()
-    {
-        Permission.Grant();
-        OnPropertyChanged(nameof(ShowPermissionButton));
-    }
+    public void GrantPermission() => Permission.Grant();
 
-    private void PollPermission()
-    {
-        Permission.Poll();
-        OnPropertyChanged(nameof(ShowPermissionButton));
-    }
+    private void PollPermission() => Permission.Poll();
 
     /// <summary>The stop row first, then one row per live clip; existing rows keep their messages.</summary>
     private void SyncShortcutRows()
