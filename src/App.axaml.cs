@@ -17,17 +17,17 @@ public partial class App : Application
 {
     /// <summary>The user's application-data folder + CALSARA.</summary>
     public static string StorageDirectory =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "CALSARA");
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "CALSARA");
 
     public override void Initialize() => AvaloniaXamlLoader.Load(this);
 
     public override void OnFrameworkInitializationCompleted()
     {
         string storage = StorageDirectory;
-        // A restore queued by the last run replaces the files before anything reads them.
-        string? restored = Directory.Exists(storage) ? ProfileRestore.ApplyPending(storage) : null;
         Directory.CreateDirectory(storage);
         Trace.Listeners.Add(new DiagnosticLog(storage));
+        // A restore queued by the last run replaces the files before anything reads them.
+        string? restored = ProfileRestore.ApplyPending(storage);
         RegisterServices(storage);
         Localizer.Instance.LoadPreference(storage);
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)

@@ -16,6 +16,7 @@ public sealed class MessageDialog : Window
         CanResize = false;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         ThemeManager.RegisterWorkspace(this);
+        Bind(BackgroundProperty, this.GetResourceObservable("CALSARA-BgBrush"));
         var buttons = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Right };
         if (cancel is not null)
             buttons.Children.Add(Button(cancel, false));

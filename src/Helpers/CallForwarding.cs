@@ -1,3 +1,4 @@
+using Calsara.Localization;
 using Calsara.Models;
 
 namespace Calsara.Helpers;
@@ -31,6 +32,28 @@ public abstract class CallForwarding
     /// <summary>The integrated call route is configured with its microphone and local output.</summary>
     public static bool IsSetUpFor(Config config) =>
         config.IntegratedCallAudio && !string.IsNullOrEmpty(config.CallMicrophoneUid) && !string.IsNullOrEmpty(config.CallLocalOutputUid);
+
+    /// <summary>The call link's state, as the main window and the diagnostic report give it.</summary>
+    public static CallLinkState StateFor(Config config, bool callAudioActive, CallForwarding? forwarding) => callAudioActive
+        ? CallLinkState.Ready
+        : forwarding?.State ??
+          (IsOwnRouteFor(config)
+              ? CallLinkState.OwnRoute
+              : IsSetUpFor(config)
+                  ? CallLinkState.Failed
+                  : CallLinkState.NotSetUp);
+
+    public static string StatusFor(CallLinkState state, Config config) => state == CallLinkState.OwnRoute
+        ? Localizer.Instance.Format(
+            "CallStatusOwnRoute",
+            config.OutputDeviceName)
+        : Localizer.Instance[state switch
+        {
+            CallLinkState.Ready => "CallStatusReady",
+            CallLinkState.NotSetUp => "CallStatusNotSetUp",
+            CallLinkState.Recording => "CallStatusRecording",
+            _ => "CallStatusFailed",
+        }];
 
     public abstract CallLinkState State { get; }
     public abstract event EventHandler? StateChanged;

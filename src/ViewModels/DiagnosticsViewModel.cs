@@ -72,7 +72,7 @@ public sealed class DiagnosticsViewModel : ViewModelBase
       { Trace.TraceWarning("Diagnostic device query failed: {0}", ex.GetType().Name); }
       var setup = new DiagnosticState(MacPermissions.Microphone(), MacPermissions.Accessibility(),
          HotkeysManager.IsAvailable, hardwareReady, previewReady, SoundEngine.HasActivity,
-         (SoundEngine as MSoundEngine)?.GetCallDiagnostic(Splat.Locator.Current.GetService<BlackHoleSetup>()));
+         (SoundEngine as MSoundEngine)?.GetCallDiagnostic(Splat.Locator.Current.GetService<BlackHoleSetup>(), Splat.Locator.Current.GetService<CallForwarding>()));
       string root = Splat.Locator.Current.GetService<JsonIoManager>().StorageDirectory;
       // Permission, hotkey and device state is read on the calling thread; only building the
       // report runs in the background.

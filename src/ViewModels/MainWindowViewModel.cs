@@ -197,14 +197,7 @@ namespace Calsara.ViewModels
         /// inferred from config: own route first, then set up but unreachable counts as Failed,
         /// otherwise NotSetUp.
         /// </summary>
-        public CallLinkState CallState => SoundEngine.CallAudioActive
-            ? CallLinkState.Ready
-            : Forwarding?.State ??
-              (CallForwarding.IsOwnRouteFor(ConfigManager.Config)
-                  ? CallLinkState.OwnRoute
-                  : CallForwarding.IsSetUpFor(ConfigManager.Config)
-                      ? CallLinkState.Failed
-                      : CallLinkState.NotSetUp);
+        public CallLinkState CallState => CallForwarding.StateFor(ConfigManager.Config, SoundEngine.CallAudioActive, Forwarding);
 
         public bool CallReady => CallState == CallLinkState.Ready;
         public bool CallRecording => CallState == CallLinkState.Recording;
@@ -217,17 +210,7 @@ namespace Calsara.ViewModels
         public bool CallBroken =>
             CallState is CallLinkState.Failed or CallLinkState.NotSetUp;
 
-        public string CallStatus => CallState == CallLinkState.OwnRoute
-            ? Localizer.Instance.Format(
-                "CallStatusOwnRoute",
-                ConfigManager.Config.OutputDeviceName)
-            : Localizer.Instance[CallState switch
-            {
-                CallLinkState.Ready => "CallStatusReady",
-                CallLinkState.NotSetUp => "CallStatusNotSetUp",
-                CallLinkState.Recording => "CallStatusRecording",
-                _ => "CallStatusFailed",
-            }];
+        public string CallStatus => CallForwarding.StatusFor(CallState, ConfigManager.Config);
 
         public string CallFixLabel => Localizer.Instance[
             CallState == CallLinkState.NotSetUp ? "CallSetUp" : "CallFix"];

@@ -229,7 +229,7 @@ public sealed class SettingsViewModel : ViewModelBase
             await Backup.ExportAsync(path, CancellationToken.None);
             SetBackup("BackupExported");
         }
-        catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException or InvalidOperationException)
+        catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException or InvalidOperationException or System.Text.Json.JsonException)
         {
             Trace.TraceError("Backup failed: {0}", ex);
             SetBackup("BackupFailed");

@@ -1,5 +1,8 @@
+using Avalonia.Headless.XUnit;
 using Calsara.Helpers;
+using Calsara.Localization;
 using Calsara.Models;
+using Calsara.ViewModels;
 using static Calsara.Tests.TestSupport;
 
 namespace Calsara.Tests;
@@ -54,5 +57,15 @@ public class BackupTests
         Assert.Equal(before, File.ReadAllText(Path.Combine(storage, "soundclips.json")));
         Assert.Empty(Directory.GetDirectories(storage, ".previous-*"));
         Assert.False(File.Exists(Path.Combine(storage, ProfileRestore.RequestFile)));
+    }
+
+    [AvaloniaFact]
+    public async Task ABackupOfUnreadableSettingsShowsBackupFailed()
+    {
+        string storage = FreshStorage();
+        File.WriteAllText(Path.Combine(storage, "options.json"), "{ not json");
+        var settings = new SettingsViewModel();
+        await settings.ExportBackupAsync(() => Task.FromResult<string?>(Path.Combine(NewFolder(), "backup.zip")));
+        Assert.Equal(Localizer.Instance["BackupFailed"], settings.BackupMessage);
     }
 }

@@ -59,4 +59,18 @@ public class DiagnosticsTests
         Assert.Equal(Localizer.Instance["DiagnosticsShareFailed"], viewModel.Status);
         Assert.True(viewModel.CanShare);
     }
+
+    [AvaloniaFact]
+    public async Task TheReportsCallLineIsTheMainWindows()
+    {
+        FreshStorage();
+        var main = new MainWindowViewModel();
+        var diagnostics = new DiagnosticsViewModel();
+        await diagnostics.GenerateAsync();
+        Assert.Contains(main.CallStatus, diagnostics.Report);
+        EditConfig(config => config.OutputDeviceName = "Headphones");
+        await diagnostics.GenerateAsync();
+        Assert.Contains(Localizer.Instance.Format("CallStatusOwnRoute", "Headphones"), diagnostics.Report);
+        main.Dispose();
+    }
 }

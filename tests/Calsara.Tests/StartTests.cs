@@ -57,4 +57,32 @@ public class StartTests
         engine.Reset();
         window.Close();
     }
+
+    [AvaloniaFact]
+    public void AStartWithoutAConfigFolderMakesItAndLogsARestoreItCouldNotApply()
+    {
+        string home = Path.Combine(NewFolder(), ".config");
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", home);
+        ((App)Application.Current!).OnFrameworkInitializationCompleted();
+        Assert.Equal(Path.Combine(home, "CALSARA"), App.StorageDirectory);
+        Assert.True(Directory.Exists(App.StorageDirectory));
+
+        File.WriteAllText(Path.Combine(App.StorageDirectory, ProfileRestore.RequestFile), "{");
+        ((App)Application.Current!).OnFrameworkInitializationCompleted();
+        Assert.Contains("Restore was not applied", File.ReadAllText(Path.Combine(App.StorageDirectory, DiagnosticLog.FileName)));
+    }
+
+    [AvaloniaFact]
+    public void NoticesTakeTheWindowBrushInBothAppearances()
+    {
+        var notice = Controls.MessageDialog.Notice("Grid full");
+        notice.Show();
+        foreach (var variant in new[] { Avalonia.Styling.ThemeVariant.Dark, Avalonia.Styling.ThemeVariant.Light })
+        {
+            notice.RequestedThemeVariant = variant;
+            Application.Current!.TryGetResource("CALSARA-BgBrush", variant, out var brush);
+            Assert.Equal(brush, notice.Background);
+        }
+        notice.Close();
+    }
 }

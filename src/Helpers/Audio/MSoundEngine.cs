@@ -119,8 +119,8 @@ public sealed class MSoundEngine(ConfigManager config) : ISoundEngine
     public void DismissFailure() => LastFailure = null;
 
     /// <summary>What the diagnostic report says of the call.</summary>
-    public string GetCallDiagnostic(BlackHoleSetup? callDevice) =>
+    public string GetCallDiagnostic(BlackHoleSetup? callDevice, CallForwarding? forwarding) =>
         Localizer.Instance["SetupComponentTitle"] + ": " +
         Localizer.Instance[callDevice?.IsInstalled == true ? "CallDriverReady" : "CallDriverMissing"] + Environment.NewLine +
-        Localizer.Instance[CallAudioActive ? "CallStatusReady" : "CallStatusFailed"];
+        CallForwarding.StatusFor(CallForwarding.StateFor(config.Config, CallAudioActive, forwarding), config.Config);
 }
