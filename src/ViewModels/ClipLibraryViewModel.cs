@@ -47,6 +47,9 @@ public sealed class ClipLibraryViewModel : ViewModelBase
    public void UndoTrash()
    {
       if (!CanUndoTrash || _lastTrashedId is not { } id) return;
+      // The same hotkey check as Restore: the hotkey may have gone to another clip since the trash.
+      string? error = HotkeysManager.AssignmentError(id, SoundClipManager.GetClip(id, false)?.Hotkey);
+      if (error is not null) { _messageKey = error; OnPropertyChanged(string.Empty); return; }
       Run(() => { SoundClipManager.RestoreSoundClip(id); _lastTrashedId = null; _messageKey = "LibraryRestored"; });
    }
 

@@ -69,6 +69,9 @@ public class LibraryTests
         Select(library, "Jingle");
         library.Trash();
         AddClip("Other", Wav(storage, 0.1, "b.wav", 2), hotkey: "CTRL|J");
+        library.UndoTrash();
+        Assert.Equal(Localizer.Instance["HotkeyInUse"], library.Message);
+        Assert.True(clip.IsInTrash);
         var trash = await Open(filter: 2);
         Select(trash, "Jingle");
         trash.Restore();
