@@ -40,8 +40,8 @@ public sealed class Localizer : INotifyPropertyChanged
     /// <summary>Stellt die Oberflächensprache um; "system" oder ein leerer Wert verwendet die Spracheinstellung des Betriebssystems, jede andere Sprache wird auf Deutsch oder Englisch abgebildet. Gleiche Werte lösen kein Ereignis aus.</summary>
     public void ChangeLanguage(string? language)
     {
-        var management = string.IsNullOrEmpty(language) || language == "system";
-        var resolved = management ? SystemLanguage : ResolveLanguage(language);
+        var useSystem = string.IsNullOrEmpty(language) || language == "system";
+        var resolved = useSystem ? SystemLanguage : ResolveLanguage(language);
         // Returning early keeps repeated or equivalent choices, such as "de-AT" after "de", from
         // raising a redundant change event.
         if (_language == resolved)
