@@ -30,9 +30,9 @@ namespace Calsara.Helpers
                     return null; // already held (auto-repeat)
             }
 
-            // Modifiers and code 0 are still added to the held set above, so their repeats are
+            // Modifiers and VcUndefined are still added to the held set above, so their repeats are
             // dropped as well.
-            if (key is 0
+            if (key is KeyCode.VcUndefined
                 or KeyCode.VcLeftShift or KeyCode.VcRightShift
                 or KeyCode.VcLeftControl or KeyCode.VcRightControl
                 or KeyCode.VcLeftAlt or KeyCode.VcRightAlt
