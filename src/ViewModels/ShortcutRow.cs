@@ -1,6 +1,7 @@
 using System.ComponentModel;
 using Calsara.Helpers;
 using Calsara.Localization;
+using Calsara.Native.Hotkeys;
 
 namespace Calsara.ViewModels
 {
@@ -26,7 +27,7 @@ namespace Calsara.ViewModels
         /// <summary>
         /// This id marks the stop-all-audio shortcut.
         /// </summary>
-        public bool IsStop => Id == "MASTER_STOP_SOUND_HOTKEY";
+        public bool IsStop => Id == HotkeysManager.StopId;
         public bool HasKey => !string.IsNullOrEmpty(Key);
         public bool HasMessage => !string.IsNullOrEmpty(Message);
         public bool ShowError => HasMessage && MessageIsError;
