@@ -127,7 +127,7 @@ public sealed class ClipLibraryViewModel : ViewModelBase
          var rows = filter == 3
              ? (await Task.Run(SoundClipManager.FindUnreferencedAudio, _lifetime.Token))
                 .Select(path => new LibraryEntry(null, path, 0)).ToArray()
-             : (filter == 2 ? SoundClipManager.TrashedClips : (IEnumerable<SoundClip>)SoundClipManager.SoundClips.Values)
+             : (filter == 2 ? SoundClipManager.TrashedClips : SoundClipManager.SoundClips.Values)
                 .Select(clip => new LibraryEntry(clip, clip.AudioFilePath,
                     ConfigManager.Config.GridSoundClipIds.Sum(row => row.Count(id => id == clip.Id))))
                 .Where(entry => filter != 1 || entry.Assignments == 0)
