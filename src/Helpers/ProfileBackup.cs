@@ -8,11 +8,10 @@ using Calsara.Models;
 namespace Calsara.Helpers;
 
 internal sealed class ProfileBackup(
-	JsonIoManager json,
+	JsonIoManager jsonIo,
 	Func<string, CancellationToken, Task>? validateAudio = null,
 	Func<string, long>? availableSpace = null)
 {
-	private readonly JsonIoManager jsonIo = json;
 	/// <summary>
 	/// 10,000 audio files plus options.json and soundclips.json. The archive may hold one more
 	/// entry, for the manifest.
@@ -316,7 +315,7 @@ internal sealed class ProfileBackup(
 		{
 			using (FileStream stream = CreatePrivate(temp))
 			{
-				stream.Write(new UTF8Encoding(false).GetBytes(text), 0, Encoding.UTF8.GetByteCount(text));
+				stream.Write(new UTF8Encoding(false).GetBytes(text));
 				stream.Flush(true);
 			}
 			File.Move(temp, path, true);
