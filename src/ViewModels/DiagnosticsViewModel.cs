@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using Calsara.Helpers;
 using Calsara.Helpers.Audio;
 using Calsara.Localization;
-using Splat;
 
 namespace Calsara.ViewModels;
 

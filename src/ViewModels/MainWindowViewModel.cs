@@ -1,14 +1,9 @@
-using Avalonia.Layout;
-using Avalonia.Threading;
-using DynamicData.Binding;
-using ReactiveUI;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Linq;
-using System.Reactive;
 using System.Threading.Tasks;
 using Calsara.Helpers;
 using Calsara.Localization;

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Calsara.Helpers.Accounts;
 using Calsara.Localization;
-using Calsara.Models;
 
 namespace Calsara.ViewModels
 {
