@@ -1,6 +1,6 @@
 namespace Calsara.Helpers
 {
-    using global::System.Text.Json.Serialization;
+    using System.Text.Json.Serialization;
 
     [JsonSerializable(typeof(BackupManifest))]
     [JsonSerializable(typeof(RestoreRequest))]
